@@ -611,4 +611,58 @@ namespace NearestStationFirst
             }
         }
     }
+
+    /// <summary>
+    /// Hands each pass of DetermineDispatch to the tier scan (tiers 0 and 5) or the route scan
+    /// (tiers 1 to 4), or brackets it for verification; a dispatching pass then has its cursor moved
+    /// to the next own-slot group.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class FastDispatchPatches
+    {
+        // A false from Prefix or RoutePrefix skips the game's pass, whose result stays false.
+        [HarmonyPrefix, HarmonyPatch(typeof(StationComponent), nameof(StationComponent.DetermineDispatch))]
+        static bool Before(StationComponent __instance, float shipSailSpeed, float shipWarpSpeed, int shipCarries,
+            int priorityIndex, StationComponent[] gStationPool, FactoryProductionStat[] factoryStatPool,
+            PlanetFactory[] factories, GalaxyData galaxy)
+        {
+            NearerSupplier.Carries = shipCarries;
+            if (priorityIndex >= 1 && priorityIndex <= 4)
+            {
+                if (FastDispatch.RouteVerifying)
+                    FastDispatch.RouteVerifyBefore(__instance, shipSailSpeed, shipWarpSpeed, shipCarries, priorityIndex, gStationPool, factoryStatPool, factories, galaxy);
+                else if (FastDispatch.RouteActive)
+                    return FastDispatch.RoutePrefix(__instance, shipSailSpeed, shipWarpSpeed, shipCarries, priorityIndex, gStationPool, factoryStatPool, factories, galaxy);
+            }
+            else if (FastDispatch.Verifying)
+                FastDispatch.VerifyBefore(__instance, shipSailSpeed, shipWarpSpeed, shipCarries, priorityIndex, gStationPool, factoryStatPool, factories, galaxy);
+            else if (FastDispatch.Active)
+                return FastDispatch.Prefix(__instance, shipSailSpeed, shipWarpSpeed, shipCarries, priorityIndex, gStationPool, factoryStatPool, factories, galaxy);
+            return true;
+        }
+
+        // The game left the cursor one past the dispatched pair; it moves on to the first pair of the
+        // next own slot, from the index's slot blocks where the tier was laid out by the index.
+        [HarmonyPostfix, HarmonyPatch(typeof(StationComponent), nameof(StationComponent.DetermineDispatch))]
+        static void After(StationComponent __instance, int priorityIndex, bool __result)
+        {
+            FastDispatch.VerifyAfter(__instance, priorityIndex);
+            FastDispatch.RouteVerifyAfter(__instance, priorityIndex);
+            if (!__result || !Plugin.Enabled) return;
+            int t = priorityIndex;
+            var off = __instance.remotePairOffsets;
+            var proc = __instance.remotePairProcesses;
+            var index = PlanetPairing.Index;
+            var xi = (t == 0 || t == 5) && index != null && index.planetLayout ? index.X(__instance) : null;
+            proc[t] = xi != null ? xi.NextStart(t, proc[t])
+                : PairSorter.NextStart(__instance.remotePairs, off[t], off[t + 1] - off[t], __instance.gid, proc[t]);
+        }
+
+        // Other mods may patch the dispatch code at any time, so the check runs again every 3600 ticks.
+        [HarmonyPrefix, HarmonyPatch(typeof(GalacticTransport), nameof(GalacticTransport.GameTick))]
+        static void Tick(long time)
+        {
+            if (time % 3600 == 0) FastDispatch.CheckForeignPatches(Plugin.GUID);
+        }
+    }
 }

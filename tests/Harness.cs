@@ -52,6 +52,7 @@ static class Harness
             for (int g = 1; g < gt.stationCursor; g++)
             {
                 var st = gt.stationPool[g];
+                if (st == null) continue;
                 sb.Append($"{tick} {g}: {string.Join(",", st.remotePairProcesses)} iter {FastDispatch.Iter(st)} locks "
                     + string.Join(",", st.priorityLocks.Select(l => $"{l.priorityIndex}/{l.lockTick}"))
                     + $" ships {st.idleShipCount}/{st.workShipCount} energy {st.energy}\n");

@@ -36,5 +36,5 @@ for (long tick = 1; tick <= ticks; tick++) gt.GameTick(tick);
 
 foreach (var type in new[] { typeof(FastDispatch), typeof(NearerSupplier), typeof(PlanetPairing) })
     Console.WriteLine(type.Name + ": " + string.Join(", ", type.GetFields(BindingFlags.Public | BindingFlags.Static)
-        .Where(f => f.FieldType == typeof(long) || f.FieldType == typeof(int) && !f.IsLiteral).Select(f => $"{f.Name} {f.GetValue(null)}")));
+        .Where(f => f.FieldType == typeof(long)).Select(f => $"{f.Name} {f.GetValue(null)}")));
 return 0;

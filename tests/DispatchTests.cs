@@ -71,7 +71,7 @@ link 1 2
             Assert.Contains("from station 3 slot 0 to station 1 slot 0", scan);
             Assert.True(FastDispatch.Jumped > 0 && FastDispatch.StoppedAtStart > 0);
             Assert.True(FastDispatch.SkippedCannotLaunch > 0);
-            Assert.DoesNotContain(passes.Skip(passes.Count - 12 * 6), p => p.gid == 4 && p.tier == 0 && p.ran);
+            Assert.Equal((24, 12), (passes.Count(p => p.gid == 4 && p.tier == 0), passes.Count(p => p.gid == 4 && p.tier == 0 && p.ran)));
         }
         finally { watch.UnpatchAll("test.watch"); passes.Clear(); }
     }

@@ -85,6 +85,9 @@ public class StationComponent
         do
         {
             ref SupplyDemandPair pair = ref remotePairs[from + k];
+            // This station's slot under a higher lock passes the pair over. A partner under a higher
+            // lock is passed over too, unless this station's side already failed: then only a
+            // partner whose own side fails is checked, and on a route tier locked.
             if (pair.supplyId == gid)
             {
                 int s = pair.supplyIndex;

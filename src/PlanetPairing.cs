@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 
 namespace NearestStationFirst
@@ -118,8 +119,7 @@ namespace NearestStationFirst
                         var want = new List<long>();
                         if (routes[gid] != null && routes[gid][t - 1] != null) foreach (long p in routes[gid][t - 1]) want.Add(Key(PlanetIndex.Unpack(p)));
                         game.Sort(); want.Sort();
-                        for (int i = 0; i < Math.Max(game.Count, want.Count) && detail == null; i++)
-                            if (i >= game.Count || i >= want.Count || game[i] != want[i]) detail = $"the game has {n} route pairs, the index {want.Count}, and they differ";
+                        if (!game.SequenceEqual(want)) detail = $"the game has {n} route pairs, the index {want.Count}, and they differ";
                     }
                     if (detail == null) continue;
                     VerifyMismatches++;

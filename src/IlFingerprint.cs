@@ -189,9 +189,9 @@ namespace NearestStationFirst
             // Rank is shown by commas: a rank-2 int array is "System.Int32[,]" and a rank-1 array
             // is "System.Int32[]".
             if (t.IsArray) return TypeName(t.GetElementType()) + "[" + new string(',', t.GetArrayRank() - 1) + "]";
-            // Generic parameters are named by position only, such as "!0", so position 0 of the
-            // type and position 0 of the method print the same.
-            if (t.IsGenericParameter) return "!" + t.GenericParameterPosition;
+            // Generic parameters are named by position: "!0" for the type's first and "!!0" for
+            // the method's first.
+            if (t.IsGenericParameter) return (t.DeclaringMethod != null ? "!!" : "!") + t.GenericParameterPosition;
             if (t.IsGenericType && !t.IsGenericTypeDefinition)
             {
                 var sb = new StringBuilder(TypeName(t.GetGenericTypeDefinition())).Append('<');

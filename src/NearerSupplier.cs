@@ -181,7 +181,7 @@ namespace NearestStationFirst
                     // supply this item in that slot.
                     if (dd == null || ReferenceEquals(dd, own) || dd.storage == null || dix >= dd.storage.Length
                         || dd.storage[dix].itemId != item || dd.storage[dix].remoteLogic != ELogisticStorage.Supply
-                        || dd.routePriority == ERemoteRoutePriority.Forbid_Demand) continue;
+                        || dd.routePriority == ERemoteRoutePriority.Forbid_Supply) continue;
                     // The same lock rule as the demander's: an active lock of lower priority than
                     // the caller's excludes the slot.
                     if (dd.priorityLocks[dix].priorityIndex < c.priorityIndex && dd.priorityLocks[dix].lockTick > 0) continue;

@@ -672,7 +672,7 @@ namespace NearestStationFirst
                                     int j = o.e[o.special[k]] >> 8;
                                     // Designated partner slots were never in cnt5.
                                     if (stPrio[j] == ERemoteRoutePriority.Designated) continue;
-                                    bool sub = (x.mask & stMask[j]) > 0;
+                                    bool sub = (x.mask & stMask[j]) != 0;
                                     if (!sub && x.s2s && stS2S[j]) sub = s2s.Contains(StationKey(g, j));
                                     if (!sub) continue;
                                     c5c[c]--; hit = true;
@@ -726,7 +726,7 @@ namespace NearestStationFirst
             if (xi.designated || stPrio[g] == ERemoteRoutePriority.Designated) return false;
             if (tier == 0) return true;
             if ((flags & Routed) != 0) return false;
-            if ((xi.mask & stMask[g]) > 0) return false;
+            if ((xi.mask & stMask[g]) != 0) return false;
             if (xi.s2s && stS2S[g] && s2s.Contains(StationKey(xi.gid, g))) return false;
             return true;
         }
@@ -936,7 +936,7 @@ namespace NearestStationFirst
             {
                 int gid1 = masked[i], gid2 = masked[j];
                 // Needs a shared mask bit and different planets.
-                if ((stMask[gid1] & stMask[gid2]) <= 0 || stPlanet[gid1] == stPlanet[gid2]) continue;
+                if ((stMask[gid1] & stMask[gid2]) == 0 || stPlanet[gid1] == stPlanet[gid2]) continue;
                 for (int u = slotStart[gid1]; u < slotStart[gid1 + 1]; u++)
                     for (int v = slotStart[gid2]; v < slotStart[gid2 + 1]; v++)
                     {

@@ -71,7 +71,7 @@ public class GalacticTransport
                     if (b == null || b.gid != h || b.planetId == a.planetId) continue;
                     bool designated = a.routePriority == ERemoteRoutePriority.Designated || b.routePriority == ERemoteRoutePriority.Designated;
                     bool linked = station2stationRoutes.Contains(StationKey(g, h));
-                    bool masked = (a.remoteGroupMask & b.remoteGroupMask) > 0;
+                    bool masked = (a.remoteGroupMask & b.remoteGroupMask) != 0;
                     for (int s2 = 0; s2 < b.storage.Length; s2++)
                     {
                         var other = b.storage[s2];

@@ -107,13 +107,13 @@ link 1 2
     [Fact]
     public void FarSupplierHoldsWhileANearerOneCanServe()
     {
-        // Station 1 is five light-years from the demand, station 2 on the demander's star.
+        // Station 1 is five light-years from the demand; station 2, on the demander's star, shares its group.
         string scenario = Space + @"
 station 1 201 Forbid_Supply
 slot 1 1101 supply 1000 1000
-station 2 102 Forbid_Supply
+station 2 102 Normal mask=1
 slot 2 1101 supply 200 1000
-station 3 101 Normal idle=0
+station 3 101 Normal idle=0 mask=1
 slot 3 1101 demand 0 1000
 ";
         var gt = Harness.Start(scenario, "[NearerSupplier]\nHoldTicks = 50\n");
@@ -127,7 +127,7 @@ slot 3 1101 demand 0 1000
         Assert.StartsWith("dispatch supply ship: station 1 (tick 3)", lines[2]);
 
         // A nearer supplier that could serve but runs no pass holds the far one for HoldTicks.
-        gt = Harness.Start(scenario.Replace("station 2 102 Forbid_Supply", "station 2 102 Normal"), "[NearerSupplier]\nHoldTicks = 50\n");
+        gt = Harness.Start(scenario.Replace("station 2 102 Normal mask=1", "station 2 102 Normal"), "[NearerSupplier]\nHoldTicks = 50\n");
         FastDispatch.IlOk = true;
         gt.RefreshTraffic();
         Assert.DoesNotContain("dispatch", Harness.Run(gt, 50));

@@ -24,7 +24,7 @@ namespace NearestStationFirst
 
         public readonly GalacticTransport gt;
         public readonly GalaxyData galaxy;
-        // 比较与建表的上界。
+        // The upper bound of gids for the per-gid tables and loops.
         public readonly int cursor;
         /// <summary>
         /// Length of the planet-indexed tables: (starCount + 2) * 100, so with 10 stars planet ids
@@ -173,9 +173,9 @@ namespace NearestStationFirst
             /// designated.
             /// </summary>
             internal int designated;
-            internal int[] special = NoInts;           // e[] 里 masked 或 s2s 的下标
+            internal int[] special = NoInts;           // indices in e of slots at masked or linked stations
             int specialN;
-            internal PartnerList partners;             // 对侧的完整细分
+            internal PartnerList partners;             // the opposite side, broken down fully
             internal int bStamp = int.MinValue; internal long bA, bB, bD; internal bool bIrregular;
             internal int cN, cFree5, cMaxMin3, cMaxMin3NC;
             internal bool cAnyFull, cAnyFullNC;
@@ -216,16 +216,16 @@ namespace NearestStationFirst
         internal sealed class PartnerList
         {
             internal Unit[] units;
-            internal byte[] flags;          // Banned | Routed，跟 units 同序
-            internal long[] key;            // PlanetKey；构建末尾释放
+            internal byte[] flags;          // Banned | Routed, in the order of units
+            internal long[] key;            // PlanetKey; dropped at the end of the build
             internal int classes;
             /// <summary>
             /// Class c spans from cls[c] to cls[c + 1]; the extra last entry equals the unit count.
             /// </summary>
             internal int[] cls;             // classes+1
-            internal long[] clsKey;         // 严格递增
-            internal int[] cnt0, cnt5;      // n-designated 的求和
-            internal int[] pre0, pre5;      // cnt 的两档前缀和（长度 classes+1）
+            internal long[] clsKey;         // strictly increasing
+            internal int[] cnt0, cnt5;      // sums of n - designated
+            internal int[] pre0, pre5;      // prefix sums of cnt0 and cnt5 (length classes+1)
             internal int liveN;
             internal int[] liveCls;
             internal int liveStamp = int.MinValue;
@@ -353,7 +353,7 @@ namespace NearestStationFirst
             foreach (Unit u in units.Values) if (u.planet > 0 && u.planet < planetSlots && planetDense[u.planet] < 0) { planetDense[u.planet] = dense.Count; dense.Add(u.planet); }
             densePlanet = dense.ToArray();
             orders = new PlanetOrder[densePlanet.Length];
-            // 有一条单元的行星号越界（异常输入）时不建密表。
+            // No dense tables when any unit's planet id is out of range (bad input).
             bool outOfRange = false;
             foreach (Unit u in units.Values) if (u.planet <= 0 || u.planet >= planetSlots) outOfRange = true;
             denseOk = !outOfRange;
@@ -367,7 +367,7 @@ namespace NearestStationFirst
             CountTier0();
         }
 
-        // 每颗行星一张排好序的对侧 dense 下标（仅 denseOk）。
+        // Per planet, the other planets' dense positions in sorted order (only when denseOk).
         PlanetOrder Order(int planet)
         {
             // Needs denseOk and a planet with a dense position. If two threads race,
@@ -378,7 +378,7 @@ namespace NearestStationFirst
             int n = densePlanet.Length - 1;
             long[] kk = new long[n]; int[] dd = new int[n]; int p = 0;
             for (int j = 0; j < densePlanet.Length; j++) if (j != self) { kk[p] = PairSorter.PlanetKey(galaxy, planet, densePlanet[j], planetSlots); dd[p] = j; p++; }
-            // keyByDense 按 dense 下标存同一批键，供 KeyFor 读。
+            // keyByDense holds the same keys by dense position, for KeyFor to read.
             long[] byDense = new long[densePlanet.Length];
             for (int i = 0; i < n; i++) byDense[dd[i]] = kk[i];
             // Sorts the keys together with their dense positions; the self entry is absent, so n
@@ -550,7 +550,7 @@ namespace NearestStationFirst
             return pl;
         }
 
-        // key 就是 PlanetKey 原文。
+        // The partner keys are PlanetKey values as they are.
         PartnerList BuildPartners(Unit u)
         {
             // Collects the opposite-role units of the same item on other planets ordered by
@@ -609,7 +609,7 @@ namespace NearestStationFirst
             }
             pl.cls[classes] = count;
             for (int i = 0; i < classes; i++) { pl.pre0[i + 1] = pl.pre0[i] + pl.cnt0[i]; pl.pre5[i + 1] = pl.pre5[i] + pl.cnt5[i]; }
-            pl.key = null;                      // 键只在本函数里用,构建完即放弃
+            pl.key = null;                      // the keys are used only here and dropped after the build
             return pl;
         }
 
@@ -642,7 +642,7 @@ namespace NearestStationFirst
         {
             XInfo x = new XInfo { gid = g, first = slotStart[g], m = slotStart[g + 1] - slotStart[g] };
             x.designated = stPrio[g] == ERemoteRoutePriority.Designated; x.mask = stMask[g]; x.s2s = stS2S[g];
-            x.bp0 = new int[x.m + 1]; x.bp5 = new int[x.m + 1];   // 前缀和，长度 m+1
+            x.bp0 = new int[x.m + 1]; x.bp5 = new int[x.m + 1];   // prefix sums, length m+1
             // Group masks and station links change only the non-zero tier, and only when this
             // station has one of them.
             bool needS = !x.designated && (x.mask != 0 || x.s2s);
@@ -809,7 +809,6 @@ namespace NearestStationFirst
             return -1;
         }
 
-        // 物化
         internal SupplyDemandPair[] Materialise(XInfo xi, int tier)
         {
             // Lists every pair in ascending position: slots in station order, classes nearest
@@ -870,7 +869,7 @@ namespace NearestStationFirst
             }
         }
 
-        // ① 按站遍历 s2s。
+        // Station links, one link at a time.
         internal List<long>[][] RouteTiers()
         {
             // The result is indexed by gid and then by source 0 to 3: station links, planet
@@ -894,7 +893,7 @@ namespace NearestStationFirst
                         AddRoutePair(candidate, 0, gid1, slotIdx[i], a.role, gid2, slotIdx[j]);
                     }
             }
-            // ② 按 key 迭代的星球或恒星间路线。
+            // Planet and star routes, one key at a time.
             foreach (long key in routes)
             {
                 int pa = (int)(key & 0x3FFFFF), pb = (int)((key >> 22) & 0x3FFFFF), item = (int)(key >> 44);
@@ -931,7 +930,7 @@ namespace NearestStationFirst
                     }
                 }
             }
-            // ③ 群组交叉：每对有交集组的 supply×demand 跨星球对。
+            // Group masks: the cross-planet supply-demand pairs of every two stations that share a group.
             for (int i = 0; i < masked.Count; i++) for (int j = i + 1; j < masked.Count; j++)
             {
                 int gid1 = masked[i], gid2 = masked[j];
@@ -989,7 +988,7 @@ namespace NearestStationFirst
 
         internal static readonly int[] NoInts = new int[0];
 
-        // 索引占的字节量（估算）。
+        // A rough count of the bytes the index takes.
         public long ApproxBytes()
         {
             // Sums rough per-object sizes and per-element sizes for the fixed arrays and for

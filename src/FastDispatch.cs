@@ -262,27 +262,27 @@ namespace NearestStationFirst
             {
                 // Threshold the supply checks compare counts against, with integer division; e.g.
                 // shipCarries 100 and deliveryShips 50 give 99*50/100 = 49.
-                int num16 = (shipCarries - 1) * st.deliveryShips / 100;
+                int reserve = (shipCarries - 1) * st.deliveryShips / 100;
                 var astrosData = galaxy.astrosData;
                 // Any exception from these lookups, such as a missing planet, factory or power
                 // consumer, ends in the catch and returns -2, so the game's own pass runs.
                 int factoryIndex = galaxy.PlanetById(st.planetId).factoryIndex;
                 var factoryStat = factoryStatPool[factoryIndex];
-                var networkServes = factoryStat.consumeRegister;   // read, as the game does
+                var consumeRegister = factoryStat.consumeRegister;   // read, as the game does
                 var powerSystem = factories[factoryIndex].powerSystem;
-                // num17 is the networkServes value of the power network this station's consumer is
+                // networkServes is the served share of the power network this station's consumer is
                 // on; SupplyTripStops lets a trip pass when it is above 0.1 even if stored energy
                 // is short.
-                float num17 = powerSystem.networkServes[powerSystem.consumerPool[st.pcId].networkId];
+                float networkServes = powerSystem.networkServes[powerSystem.consumerPool[st.pcId].networkId];
                 // Warp counts as available only when the warp speed beats the sail speed by more
                 // than 1.
-                var flag = shipWarpSpeed > shipSailSpeed + 1f;
+                var canWarp = shipWarpSpeed > shipSailSpeed + 1f;
                 // Tested after the reads above, so a station whose reads throw still falls back
                 // rather than being skipped; with no idle ship or energy at or below 6000000 no
                 // pair can stop, and -1 with cannotLaunch set makes Prefix skip the pass.
                 if (st.idleShipCount == 0 || st.energy <= 6000000L) { cannotLaunch = true; return -1; }
 
-                return Scan(st, priorityIndex, off[priorityIndex], n, start, num16, num17, flag,
+                return Scan(st, priorityIndex, off[priorityIndex], n, start, reserve, networkServes, canWarp,
                     shipSailSpeed, gStationPool, astrosData);
             }
             catch (Exception)
@@ -295,7 +295,7 @@ namespace NearestStationFirst
         /// <summary>The pair scan of the tier pass.</summary>
         private static int Scan(
             StationComponent st, int priorityIndex, int from, int n, int start,
-            int num16, float num17, bool flag, float shipSailSpeed,
+            int reserve, float networkServes, bool canWarp, float shipSailSpeed,
             StationComponent[] gStationPool, AstroData[] astrosData)
         {
             var storage = st.storage;
@@ -308,7 +308,7 @@ namespace NearestStationFirst
             Array.Clear(supState, 0, count);
             Array.Clear(demState, 0, count);
             int selfId = st.gid;
-            var ctx = new StopCtx(st, priorityIndex, num16, num17, flag, shipSailSpeed, astrosData);
+            var ctx = new StopCtx(st, priorityIndex, reserve, networkServes, canWarp, shipSailSpeed, astrosData);
 
             // Visits all n pairs exactly once in the game's order, from start round to start-1,
             // and returns the first pair that stops as its offset within the tier.
@@ -327,7 +327,7 @@ namespace NearestStationFirst
                     // The own-side verdict depends only on this station's slot, which the scan
                     // never changes, so it is computed once per slot and reused by every later
                     // pair on that slot.
-                    if (c == 0) { c = OwnSupplyOk(storage, locks, s, priorityIndex, num16) ? (sbyte)1 : (sbyte)2; supState[s] = c; }
+                    if (c == 0) { c = OwnSupplyOk(storage, locks, s, priorityIndex, reserve) ? (sbyte)1 : (sbyte)2; supState[s] = c; }
                     if (c == 1 && SupplyPairStops(ref ctx, gStationPool[p.demandId], p.demandIndex)) return k;
                 }
                 else
@@ -348,18 +348,18 @@ namespace NearestStationFirst
         /// <summary>The checks of this station as supplier, everything that runs before the
         /// partner's station reference: this station's own fields and the index alone.</summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static bool OwnSupplyOk(StationStore[] storage, StationPriorityLock[] priorityLocks, int s, int priorityIndex, int num16)
+        internal static bool OwnSupplyOk(StationStore[] storage, StationPriorityLock[] priorityLocks, int s, int priorityIndex, int reserve)
         {
             // A lock from a higher tier (numerically lower priorityIndex) with ticks left excludes
             // the slot.
             if (priorityLocks[s].priorityIndex < priorityIndex && priorityLocks[s].lockTick > 0) return false;
-            int num18 = num16;
+            int need = reserve;
             int max = storage[s].max;
-            // When max is at most num16 the threshold drops to max-1, floored at 0; e.g. max 20
-            // and num16 49 give 19, so a slot holding 20 can still ship, and max 0 gives 0.
-            if (max <= num18) { num18 = max - 1; if (num18 < 0) num18 = 0; }
+            // When max is at most reserve the threshold drops to max-1, floored at 0; e.g. max 20
+            // and reserve 49 give 19, so a slot holding 20 can still ship, and max 0 gives 0.
+            if (max <= need) { need = max - 1; if (need < 0) need = 0; }
             // Stock, remote supply and total supply must all exceed the threshold.
-            return storage[s].count > num18 && storage[s].remoteSupplyCount > num18 && storage[s].totalSupplyCount > num18;
+            return storage[s].count > need && storage[s].remoteSupplyCount > need && storage[s].totalSupplyCount > need;
         }
 
         /// <summary>The two checks of this station as demander, everything that precedes the
@@ -375,96 +375,96 @@ namespace NearestStationFirst
         /// <summary>This station supplies, the partner demands. False where the predicate fails;
         /// the trip half is kept apart.</summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static bool SupplyPairStops(ref StopCtx c, StationComponent stationComponent, int demandIndex)
+        internal static bool SupplyPairStops(ref StopCtx c, StationComponent partner, int demandIndex)
         {
             // A pool entry that is null never stops the pass.
-            if (stationComponent == null) return false;
-            if (stationComponent.priorityLocks[demandIndex].priorityIndex < c.priorityIndex
-                && stationComponent.priorityLocks[demandIndex].lockTick > 0) return false;
-            int num19 = stationComponent.storage[demandIndex].remoteDemandCount;
-            int num20 = stationComponent.storage[demandIndex].totalDemandCount;
-            if (num19 <= 0 || num20 <= 0) return false;
+            if (partner == null) return false;
+            if (partner.priorityLocks[demandIndex].priorityIndex < c.priorityIndex
+                && partner.priorityLocks[demandIndex].lockTick > 0) return false;
+            int remoteDemandCount = partner.storage[demandIndex].remoteDemandCount;
+            int totalDemandCount = partner.storage[demandIndex].totalDemandCount;
+            if (remoteDemandCount <= 0 || totalDemandCount <= 0) return false;
             // The trip test runs only after the partner's lock and demand checks pass.
-            if (!SupplyTripStops(ref c, stationComponent, out double distance)) return false;
+            if (!SupplyTripStops(ref c, partner, out double distance)) return false;
             // With NearerSupplier active, HoldBack is also asked, using the distance just
             // computed; true counts as no stop at this pair.
-            if (NearerSupplier.Active && NearerSupplier.HoldBack(ref c, stationComponent, demandIndex, distance)) return false;
+            if (NearerSupplier.Active && NearerSupplier.HoldBack(ref c, partner, demandIndex, distance)) return false;
             return true;
         }
 
         /// <summary>The trip half of the supply predicate, shared with the route pass: range and
         /// energy as the game computes them, and the distance for callers that need it.</summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static bool SupplyTripStops(ref StopCtx c, StationComponent stationComponent, out double num19)
+        internal static bool SupplyTripStops(ref StopCtx c, StationComponent partner, out double distance)
         {
             var astrosData = c.astrosData;
             int planetId = c.planetId;
-            int planetId2 = stationComponent.planetId;
-            // Distance is the centre-to-centre distance of the two planets plus both radii; num19
-            // is set even when the result is false.
-            num19 = (astrosData[planetId].uPos - astrosData[planetId2].uPos).magnitude
-                  + astrosData[planetId].uRadius + astrosData[planetId2].uRadius;
+            int planetId2 = partner.planetId;
+            // The distance is centre to centre of the two planets plus both radii; it is set even
+            // when the result is false.
+            distance = (astrosData[planetId].uPos - astrosData[planetId2].uPos).magnitude
+                     + astrosData[planetId].uRadius + astrosData[planetId2].uRadius;
             // In range only when strictly shorter than tripRangeShips.
-            bool flag5 = num19 < c.tripRangeShips;
-            bool flag6 = num19 >= c.warpEnableDist;
-            // & binds tighter than &&, so this reads (warperNecessary & flag6) && (...): a trip at
+            bool inRange = distance < c.tripRangeShips;
+            bool far = distance >= c.warpEnableDist;
+            // & binds tighter than &&, so this reads (warperNecessary & far) && (...): a trip at
             // or beyond warpEnableDist with warperNecessary set needs at least 2 warpers and warp
             // available.
-            if (c.warperNecessary & flag6 && (c.warperCount < 2 || !c.flag)) flag5 = false;
-            if (!flag5) return false;
-            // Stops when stored energy covers CalcTripEnergyCost, or when num17 is above 0.1
-            // whatever the cost.
-            long num20 = c.st.CalcTripEnergyCost(num19, c.shipSailSpeed, c.flag);
-            return c.energy >= num20 || c.num17 > 0.1f;
+            if (c.warperNecessary & far && (c.warperCount < 2 || !c.canWarp)) inRange = false;
+            if (!inRange) return false;
+            // Stops when stored energy covers CalcTripEnergyCost, or when networkServes is above
+            // 0.1 whatever the cost.
+            long energyCost = c.st.CalcTripEnergyCost(distance, c.shipSailSpeed, c.canWarp);
+            return c.energy >= energyCost || c.networkServes > 0.1f;
         }
 
         /// <summary>The partner's supplier checks and range in the game's own order; each
         /// continue in the game's loop is the false of its function.</summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static bool DemandPairStops(ref StopCtx c, StationComponent stationComponent3, int supplyIndex)
+        internal static bool DemandPairStops(ref StopCtx c, StationComponent partner, int supplyIndex)
         {
-            if (stationComponent3 == null) return false;
-            if (stationComponent3.priorityLocks[supplyIndex].priorityIndex < c.priorityIndex
-                && stationComponent3.priorityLocks[supplyIndex].lockTick > 0) return false;
-            if (!PartnerSupplyOk(stationComponent3.storage, supplyIndex, c.num16)) return false;
-            return DemandTripStops(ref c, stationComponent3);
+            if (partner == null) return false;
+            if (partner.priorityLocks[supplyIndex].priorityIndex < c.priorityIndex
+                && partner.priorityLocks[supplyIndex].lockTick > 0) return false;
+            if (!PartnerSupplyOk(partner.storage, supplyIndex, c.reserve)) return false;
+            return DemandTripStops(ref c, partner);
         }
 
         /// <summary>The partner's supply checks, continue for continue.</summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static bool PartnerSupplyOk(StationStore[] storage, int supplyIndex, int num16)
+        internal static bool PartnerSupplyOk(StationStore[] storage, int supplyIndex, int reserve)
         {
-            int num21 = num16;
+            int need = reserve;
             int max = storage[supplyIndex].max;
-            int num22 = storage[supplyIndex].count;
+            int count = storage[supplyIndex].count;
             int remoteSupplyCount = storage[supplyIndex].remoteSupplyCount;
             int totalSupplyCount = storage[supplyIndex].totalSupplyCount;
             // Same clamp as OwnSupplyOk, on the partner's slot; ScanRoute also uses it for this
             // station's own supply slot.
-            if (max <= num21)
+            if (max <= need)
             {
-                num21 = max - 1;
-                if (num21 < 0) num21 = 0;
+                need = max - 1;
+                if (need < 0) need = 0;
             }
-            return num22 > num21 && remoteSupplyCount > num21 && totalSupplyCount > num21;
+            return count > need && remoteSupplyCount > need && totalSupplyCount > need;
         }
 
         /// <summary>The partner's range, the orbital-collector gate and the warp gate.</summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static bool DemandTripStops(ref StopCtx c, StationComponent stationComponent3)
+        internal static bool DemandTripStops(ref StopCtx c, StationComponent partner)
         {
             var astrosData = c.astrosData;
             int planetId = c.planetId;
-            int planetId2 = stationComponent3.planetId;
-            double num23 = (astrosData[planetId].uPos - astrosData[planetId2].uPos).magnitude
-                         + astrosData[planetId].uRadius + astrosData[planetId2].uRadius;
-            bool flag7 = num23 < c.tripRangeShips;
+            int planetId2 = partner.planetId;
+            double distance = (astrosData[planetId].uPos - astrosData[planetId2].uPos).magnitude
+                            + astrosData[planetId].uRadius + astrosData[planetId2].uRadius;
+            bool inRange = distance < c.tripRangeShips;
             // Collector stations are refused as partners unless includeOrbitCollector is set.
-            if (flag7 && !c.includeOrbitCollector && stationComponent3.isCollector) flag7 = false;
-            bool flag8 = num23 >= c.warpEnableDist;
+            if (inRange && !c.includeOrbitCollector && partner.isCollector) inRange = false;
+            bool far = distance >= c.warpEnableDist;
             // Same warper rule as SupplyTripStops; unlike there, this side has no energy test.
-            if (c.warperNecessary & flag8 && (c.warperCount < 2 || !c.flag)) flag7 = false;
-            return flag7;
+            if (c.warperNecessary & far && (c.warperCount < 2 || !c.canWarp)) inRange = false;
+            return inRange;
         }
 
         /// <summary>True: the game runs its pass, with the cursor set on the predicted stop where
@@ -580,32 +580,32 @@ namespace NearestStationFirst
             internal readonly int priorityIndex;
             internal readonly int planetId;
             internal readonly int warperCount;
-            internal readonly int num16;
+            internal readonly int reserve;
             internal readonly long energy;
             internal readonly double tripRangeShips;
             internal readonly double warpEnableDist;
             internal readonly bool warperNecessary;
             internal readonly bool includeOrbitCollector;
-            internal readonly bool flag;
-            internal readonly float num17;
+            internal readonly bool canWarp;
+            internal readonly float networkServes;
             internal readonly float shipSailSpeed;
             internal readonly AstroData[] astrosData;
 
-            internal StopCtx(StationComponent st, int priorityIndex, int num16, float num17, bool flag,
+            internal StopCtx(StationComponent st, int priorityIndex, int reserve, float networkServes, bool canWarp,
                 float shipSailSpeed, AstroData[] astrosData)
             {
                 this.st = st;
                 this.priorityIndex = priorityIndex;
                 planetId = st.planetId;
                 warperCount = st.warperCount;
-                this.num16 = num16;
+                this.reserve = reserve;
                 energy = st.energy;
                 tripRangeShips = st.tripRangeShips;
                 warpEnableDist = st.warpEnableDist;
                 warperNecessary = st.warperNecessary;
                 includeOrbitCollector = st.includeOrbitCollector;
-                this.flag = flag;
-                this.num17 = num17;
+                this.canWarp = canWarp;
+                this.networkServes = networkServes;
                 this.shipSailSpeed = shipSailSpeed;
                 this.astrosData = astrosData;
             }

@@ -189,19 +189,19 @@ namespace NearestStationFirst
 
             try
             {
-                int num16 = (shipCarries - 1) * st.deliveryShips / 100;
+                int reserve = (shipCarries - 1) * st.deliveryShips / 100;
                 var astrosData = galaxy.astrosData;
                 int factoryIndex = galaxy.PlanetById(st.planetId).factoryIndex;
                 var factoryStat = factoryStatPool[factoryIndex];
-                var networkServes = factoryStat.consumeRegister;
+                var consumeRegister = factoryStat.consumeRegister;
                 var powerSystem = factories[factoryIndex].powerSystem;
-                float num17 = powerSystem.networkServes[powerSystem.consumerPool[st.pcId].networkId];
-                var flag = shipWarpSpeed > shipSailSpeed + 1f;
+                float networkServes = powerSystem.networkServes[powerSystem.consumerPool[st.pcId].networkId];
+                var canWarp = shipWarpSpeed > shipSailSpeed + 1f;
                 // A launch refusal does not end the pass early here: the scan still runs to
                 // collect the locks, with canLaunch false so no pair can stop.
                 cannotLaunch = st.idleShipCount == 0 || st.energy <= 6000000L;
 
-                var ctx = new StopCtx(st, t, num16, num17, flag, shipSailSpeed, astrosData);
+                var ctx = new StopCtx(st, t, reserve, networkServes, canWarp, shipSailSpeed, astrosData);
                 int result = ScanRoute(st, t, off[t], n, start, !cannotLaunch,
                     ref ctx, gStationPool);
                 // On a fallback from the scan, writes collected so far are dropped so none is
@@ -241,7 +241,7 @@ namespace NearestStationFirst
             Array.Clear(rSup, 0, count);
             Array.Clear(rDem, 0, count);
             int selfId = st.gid;
-            int num16 = ctx.num16;
+            int reserve = ctx.reserve;
 
             int k = start;
             do
@@ -262,30 +262,30 @@ namespace NearestStationFirst
                         sbyte c = rSup[s];
                         // Own supply verdict uses PartnerSupplyOk, the OwnSupplyOk threshold
                         // without the lock test Blocked has already made; cached per slot.
-                        if (c == 0) { c = PartnerSupplyOk(storage, s, num16) ? (sbyte)1 : (sbyte)2; rSup[s] = c; }
+                        if (c == 0) { c = PartnerSupplyOk(storage, s, reserve) ? (sbyte)1 : (sbyte)2; rSup[s] = c; }
 
-                        var stationComponent = gStationPool[p.demandId];
+                        var partner = gStationPool[p.demandId];
                         // A null partner is passed over with no write.
-                        if (stationComponent != null)
+                        if (partner != null)
                         {
                             int d = p.demandIndex;
                             if (c == 1)
                             {
                                 // A partner slot under a higher lock gets no write.
-                                if (!Blocked(stationComponent, stationComponent.priorityLocks, d, t))
+                                if (!Blocked(partner, partner.priorityLocks, d, t))
                                 {
-                                    var sd = stationComponent.storage;
-                                    int remoteDemandCount3 = sd[d].remoteDemandCount;
-                                    int totalDemandCount3 = sd[d].totalDemandCount;
-                                    if (remoteDemandCount3 > 0 && totalDemandCount3 > 0)
+                                    var sd = partner.storage;
+                                    int remoteDemandCount = sd[d].remoteDemandCount;
+                                    int totalDemandCount = sd[d].totalDemandCount;
+                                    if (remoteDemandCount > 0 && totalDemandCount > 0)
                                     {
                                         // Partner demand passes: a stop when launching is allowed
                                         // and the trip test passes; otherwise the walk moves on
                                         // with no write.
-                                        if (canLaunch && SupplyTripStops(ref ctx, stationComponent, out double _)) return k;
+                                        if (canLaunch && SupplyTripStops(ref ctx, partner, out double _)) return k;
                                     }
                                     else
-                                        Write(stationComponent, d, t);
+                                        Write(partner, d, t);
                                 }
                             }
                             else
@@ -293,9 +293,9 @@ namespace NearestStationFirst
                                 // With this station's side failing, the partner's demand slot is
                                 // still written when its demand counts fail, with no Blocked test
                                 // on the partner here.
-                                int remoteDemandCount3 = stationComponent.storage[d].remoteDemandCount;
-                                int totalDemandCount3 = stationComponent.storage[d].totalDemandCount;
-                                if (remoteDemandCount3 <= 0 || totalDemandCount3 <= 0) Write(stationComponent, d, t);
+                                int remoteDemandCount = partner.storage[d].remoteDemandCount;
+                                int totalDemandCount = partner.storage[d].totalDemandCount;
+                                if (remoteDemandCount <= 0 || totalDemandCount <= 0) Write(partner, d, t);
                             }
                         }
                     }
@@ -313,26 +313,26 @@ namespace NearestStationFirst
                         // Own demand verdict as in OwnDemandOk without its lock test, cached per
                         // slot.
                         if (c == 0) { c = storage[d].remoteDemandCount > 0 && storage[d].totalDemandCount > 0 ? (sbyte)1 : (sbyte)2; rDem[d] = c; }
-                        var stationComponent2 = gStationPool[p.supplyId];
-                        if (stationComponent2 != null)
+                        var partner = gStationPool[p.supplyId];
+                        if (partner != null)
                         {
-                            int s2 = p.supplyIndex;
+                            int s = p.supplyIndex;
                             if (c == 1)
                             {
-                                if (!Blocked(stationComponent2, stationComponent2.priorityLocks, s2, t))
+                                if (!Blocked(partner, partner.priorityLocks, s, t))
                                 {
-                                    if (PartnerSupplyOk(stationComponent2.storage, s2, num16))
+                                    if (PartnerSupplyOk(partner.storage, s, reserve))
                                     {
                                         // A demand-side stop needs no energy check, as in
                                         // DemandTripStops.
-                                        if (canLaunch && DemandTripStops(ref ctx, stationComponent2)) return k;
+                                        if (canLaunch && DemandTripStops(ref ctx, partner)) return k;
                                     }
                                     else
-                                        Write(stationComponent2, s2, t);
+                                        Write(partner, s, t);
                                 }
                             }
-                            else if (!PartnerSupplyOk(stationComponent2.storage, s2, num16))
-                                Write(stationComponent2, s2, t);
+                            else if (!PartnerSupplyOk(partner.storage, s, reserve))
+                                Write(partner, s, t);
                         }
                     }
                 }

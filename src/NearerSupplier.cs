@@ -199,9 +199,9 @@ namespace NearestStationFirst
                         {
                             bool far = num17 >= dem.warpEnableDist;
                             // Warpers matter only at or beyond warpEnableDist. There, a station
-                            // that requires them needs at least two, and c.flag must be set.
-                            if ((!dem.warperNecessary || !far) || (dem.warperCount >= 2 && c.flag))          // the warper test
-                                if (dem.energy >= dem.CalcTripEnergyCost(num17, c.shipSailSpeed, c.flag)) { nearer = true; break; }
+                            // that requires them needs at least two, and c.canWarp must be set.
+                            if ((!dem.warperNecessary || !far) || (dem.warperCount >= 2 && c.canWarp))          // the warper test
+                                if (dem.energy >= dem.CalcTripEnergyCost(num17, c.shipSailSpeed, c.canWarp)) { nearer = true; break; }
                         }
                     }
                     // The supplier's own ships. Unlike the demander branch, there is no collector
@@ -213,8 +213,8 @@ namespace NearestStationFirst
                         if (cnt > reserve2 && oc > reserve2 && to > reserve2 && num17 < dd.tripRangeShips)
                         {
                             bool far = num17 >= dd.warpEnableDist;
-                            if ((!dd.warperNecessary || !far) || (dd.warperCount >= 2 && c.flag))
-                                if (dd.energy >= dd.CalcTripEnergyCost(num17, c.shipSailSpeed, c.flag)) { nearer = true; break; }
+                            if ((!dd.warperNecessary || !far) || (dd.warperCount >= 2 && c.canWarp))
+                                if (dd.energy >= dd.CalcTripEnergyCost(num17, c.shipSailSpeed, c.canWarp)) { nearer = true; break; }
                         }
                     }
                 }

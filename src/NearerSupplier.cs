@@ -1,6 +1,6 @@
 /*
  * Decides whether a dispatch over a long trip should wait because a closer planet could fill the
- * same demand. HoldBack receives the trip length num19 and gets, through Get, a State kept per
+ * same demand. HoldBack receives the trip length and gets, through Get, a State kept per
  * GalacticTransport that groups supply slots by item and planet. It scans those suppliers nearest
  * first through Near, or in collection order, and asks whether the demander's or the supplier's
  * ships could make the shorter trip now. A yes opens or continues a Stretch keyed by demander and
@@ -121,14 +121,14 @@ namespace NearestStationFirst
         // True while a planet at least MarginLy light-years nearer has a supplier that either the
         // demander's ships or the supplier's own ships could use for the trip right now, and the
         // hold for this demand has not run out.
-        internal static bool HoldBack(ref FastDispatch.StopCtx c, StationComponent dem, int demandIndex, double num19)
+        internal static bool HoldBack(ref FastDispatch.StopCtx c, StationComponent dem, int demandIndex, double distance)
         {
             var gt = GameMain.data?.galacticTransport;
             if (gt == null) return false;
             Checks++;
             // A supplier counts only if its trip is shorter than this cap. With MarginLy 2, a 6e6
             // trip gives a cap of 6e6 - 4.8e6 = 1.2e6, and any trip up to 4.8e6 never holds.
-            double cap = num19 - MarginLy * LY;
+            double cap = distance - MarginLy * LY;
             if (cap <= 0) return false;
 
             int item = dem.storage[demandIndex].itemId;
@@ -155,11 +155,11 @@ namespace NearestStationFirst
             for (int i = 0; i < total; i++)
             {
                 SupplierPlanet sp;
-                double num17;
+                double trip;
                 if (near != null)
                 {
-                    num17 = near.d[i];
-                    if (num17 >= cap) break;                            // the rest are farther
+                    trip = near.d[i];
+                    if (trip >= cap) break;                            // the rest are farther
                     sp = near.sp[i];
                 }
                 else
@@ -167,54 +167,54 @@ namespace NearestStationFirst
                     sp = planets[i];
                     int planet = sp.planet;
                     if (planet == dp) continue;
-                    num17 = (ast[planet].uPos - ast[dp].uPos).magnitude + ast[planet].uRadius + ast[dp].uRadius;
+                    trip = (ast[planet].uPos - ast[dp].uPos).magnitude + ast[planet].uRadius + ast[dp].uRadius;
                     // The ban is checked between the two planets and again between their ids
                     // rounded down to a multiple of 100.
-                    if (num17 >= cap || gt.IsAstro2AstroBanExist(planet, dp, item) || gt.IsAstro2AstroBanExist(planet / 100 * 100, dp / 100 * 100, item)) continue;
+                    if (trip >= cap || gt.IsAstro2AstroBanExist(planet, dp, item) || gt.IsAstro2AstroBanExist(planet / 100 * 100, dp / 100 * 100, item)) continue;
                 }
                 PlanetsVisited++;
                 for (int k = 0; k < sp.st.Count; k++)
                 {
-                    var dd = sp.st[k]; int dix = sp.slot[k];
+                    var supplier = sp.st[k]; int slot = sp.slot[k];
                     // The groups can be up to 600 ticks old, so each entry is checked again: the
                     // station must still exist, must not be the caller's station, and must still
                     // supply this item in that slot.
-                    if (dd == null || ReferenceEquals(dd, own) || dd.storage == null || dix >= dd.storage.Length
-                        || dd.storage[dix].itemId != item || dd.storage[dix].remoteLogic != ELogisticStorage.Supply
-                        || dd.routePriority == ERemoteRoutePriority.Forbid_Supply) continue;
+                    if (supplier == null || ReferenceEquals(supplier, own) || supplier.storage == null || slot >= supplier.storage.Length
+                        || supplier.storage[slot].itemId != item || supplier.storage[slot].remoteLogic != ELogisticStorage.Supply
+                        || supplier.routePriority == ERemoteRoutePriority.Forbid_Supply) continue;
                     // The same lock rule as the demander's: an active lock of lower priority than
                     // the caller's excludes the slot.
-                    if (dd.priorityLocks[dix].priorityIndex < c.priorityIndex && dd.priorityLocks[dix].lockTick > 0) continue;
+                    if (supplier.priorityLocks[slot].priorityIndex < c.priorityIndex && supplier.priorityLocks[slot].lockTick > 0) continue;
                     CandidatesTested++;
 
-                    int cnt = dd.storage[dix].count, oc = dd.storage[dix].remoteSupplyCount, to = dd.storage[dix].totalSupplyCount, max = dd.storage[dix].max;
+                    int cnt = supplier.storage[slot].count, remoteSupply = supplier.storage[slot].remoteSupplyCount, totalSupply = supplier.storage[slot].totalSupplyCount, max = supplier.storage[slot].max;
 
-                    if (dIdle && (!dd.isCollector || dem.includeOrbitCollector))
+                    if (dIdle && (!supplier.isCollector || dem.includeOrbitCollector))
                     {
                         // A reserve at or above the slot's max drops to max - 1, but not below 0,
                         // so a small slot can still qualify; max 1 with reserve 2 gives a need of
                         // 0.
                         int need = reserve; if (max <= need) { need = max - 1; if (need < 0) need = 0; }
-                        if (cnt > need && oc > need && to > need && num17 < dem.tripRangeShips)
+                        if (cnt > need && remoteSupply > need && totalSupply > need && trip < dem.tripRangeShips)
                         {
-                            bool far = num17 >= dem.warpEnableDist;
+                            bool far = trip >= dem.warpEnableDist;
                             // Warpers matter only at or beyond warpEnableDist. There, a station
                             // that requires them needs at least two, and c.canWarp must be set.
                             if ((!dem.warperNecessary || !far) || (dem.warperCount >= 2 && c.canWarp))          // the warper test
-                                if (dem.energy >= dem.CalcTripEnergyCost(num17, c.shipSailSpeed, c.canWarp)) { nearer = true; break; }
+                                if (dem.energy >= dem.CalcTripEnergyCost(trip, c.shipSailSpeed, c.canWarp)) { nearer = true; break; }
                         }
                     }
                     // The supplier's own ships. Unlike the demander branch, there is no collector
                     // condition here.
-                    if (dd.idleShipCount > 0 && dd.energy > 6000000L && dd.routePriority != ERemoteRoutePriority.Stop)
+                    if (supplier.idleShipCount > 0 && supplier.energy > 6000000L && supplier.routePriority != ERemoteRoutePriority.Stop)
                     {
-                        int reserve2 = (n - 1) * dd.deliveryShips / 100;
+                        int reserve2 = (n - 1) * supplier.deliveryShips / 100;
                         if (max <= reserve2) { reserve2 = max - 1; if (reserve2 < 0) reserve2 = 0; }
-                        if (cnt > reserve2 && oc > reserve2 && to > reserve2 && num17 < dd.tripRangeShips)
+                        if (cnt > reserve2 && remoteSupply > reserve2 && totalSupply > reserve2 && trip < supplier.tripRangeShips)
                         {
-                            bool far = num17 >= dd.warpEnableDist;
-                            if ((!dd.warperNecessary || !far) || (dd.warperCount >= 2 && c.canWarp))
-                                if (dd.energy >= dd.CalcTripEnergyCost(num17, c.shipSailSpeed, c.canWarp)) { nearer = true; break; }
+                            bool far = trip >= supplier.warpEnableDist;
+                            if ((!supplier.warperNecessary || !far) || (supplier.warperCount >= 2 && c.canWarp))
+                                if (supplier.energy >= supplier.CalcTripEnergyCost(trip, c.shipSailSpeed, c.canWarp)) { nearer = true; break; }
                         }
                     }
                 }
@@ -224,13 +224,13 @@ namespace NearestStationFirst
             // The key is the demander's gid shifted left 8 bits with the slot in the low bits, the
             // same key Served builds; gid 5 and slot 2 give 1282. A stretch untouched for over
             // 3600 ticks, or one stamped later than Now, starts over.
-            long sk = ((long)dem.gid << 8) | (uint)demandIndex; long nowc = Now; Stretch stre; if (!s.stretches.TryGetValue(sk, out stre) || nowc - stre.last > 3600 || nowc < stre.last) stre = new Stretch { first = nowc, minHeld = double.MaxValue }; stre.last = nowc;
+            long key = ((long)dem.gid << 8) | (uint)demandIndex; Stretch stretch; if (!s.stretches.TryGetValue(key, out stretch) || Now - stretch.last > 3600 || Now < stretch.last) stretch = new Stretch { first = Now, minHeld = double.MaxValue }; stretch.last = Now;
             // Once HoldTicks have passed since first, the stretch is kept but the dispatch goes
             // ahead. With HoldTicks 300, a stretch first held at tick 1000 releases from tick 1300
             // until it is served or expires.
-            if (nowc - stre.first >= HoldTicks) { s.stretches[sk] = stre; HeldTimeout++; return false; }      // give up and forward
+            if (Now - stretch.first >= HoldTicks) { s.stretches[key] = stretch; HeldTimeout++; return false; }      // give up and forward
             // Records the shortest trip held during this stretch.
-            if (num19 < stre.minHeld) stre.minHeld = num19; s.stretches[sk] = stre;
+            if (distance < stretch.minHeld) stretch.minHeld = distance; s.stretches[key] = stretch;
             Held++;
             return true;
         }

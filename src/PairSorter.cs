@@ -116,9 +116,9 @@ namespace NearestStationFirst
                 {
                     bool own = all[i].supplyId == gid;
                     int otherGid = own ? all[i].demandId : all[i].supplyId;
-                    // Despite the name, this is this station's own slot. Masked to 8 bits, it
-                    // keeps 8 + 32 + 22 = 62 bits, so every packed key stays positive.
-                    long remote = (own ? all[i].supplyIndex : all[i].demandIndex) & 0xFF;
+                    // This station's own slot. Masked to 8 bits, it keeps 8 + 32 + 22 = 62 bits,
+                    // so every packed key stays positive.
+                    long ownSlot = (own ? all[i].supplyIndex : all[i].demandIndex) & 0xFF;
                     long pkey = Farthest;
                     var other = otherGid > 0 && otherGid < pool.Length ? pool[otherGid] : null;
                     if (other != null && other.planetId > 0 && other.planetId < planetSlots)
@@ -127,7 +127,7 @@ namespace NearestStationFirst
                         { planetKey[other.planetId] = PlanetKey(galaxy, st.planetId, other.planetId, planetSlots); planetStamp[other.planetId] = stamp; }
                         pkey = planetKey[other.planetId];
                     }
-                    long key = remote << DistBits | pkey;
+                    long key = ownSlot << DistBits | pkey;
                     if (key < prev) sorted = false;
                     prev = key;
                     // Slot 3, distance key 200 and position 5 give (((3 << 32) | 200) << 22) | 5.

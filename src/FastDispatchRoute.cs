@@ -305,7 +305,6 @@ namespace NearestStationFirst
                     // This station demands: the mirror roles, hence PartnerSupplyOk and
                     // DemandTripStops here.
                     int d = p.demandIndex;
-                    // This station demands: the same steps with the roles mirrored.
                     if (!Blocked(st, locks, d, t))
                     {
                         if ((uint)d >= (uint)count) return -2;
@@ -375,7 +374,6 @@ namespace NearestStationFirst
 
             // No stop: the game's increment of its iteration counter and cursor.
             IterRef(st)++;
-            // Skipped pass: same counter and cursor advance as in Prefix.
             st.remotePairProcesses[priorityIndex] = (start + 1 == n) ? 0 : start + 1;
             if (cannot) RSkippedCannotLaunch++;
             else RSkippedNoStop++;
@@ -395,7 +393,6 @@ namespace NearestStationFirst
             // -2 and -3 leave the game unchecked; only -2 counts as a verify fallback.
             if (scan < -1)
             {
-                // -2 and -3 leave the game running unchecked; -1 is compared.
                 if (scan == -2) RVerifyFallbacks++;
                 ClearWrites();
                 return;
